@@ -32,7 +32,7 @@ namespace NFSeInterop
                 ServicePointManager.Expect100Continue = true;
                 try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { }
 
-                var req = (HttpWebRequest)WebRequest.Create(url);
+                var req = (HttpWebRequest)WebRequest.Create(UrlServico(url));
                 req.Method = "GET";
                 req.Accept = "application/json";
                 req.ClientCertificates.Add(cert);
@@ -124,7 +124,7 @@ namespace NFSeInterop
                 ServicePointManager.Expect100Continue = true;
                 try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { }
 
-                var req = (HttpWebRequest)WebRequest.Create(url);
+                var req = (HttpWebRequest)WebRequest.Create(UrlServico(url));
                 req.Method = "POST";
                 req.ContentType = "application/json";
                 req.Accept = "application/json";
@@ -241,7 +241,7 @@ namespace NFSeInterop
                 ServicePointManager.Expect100Continue = true;
                 try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { }
 
-                var req = (HttpWebRequest)WebRequest.Create(url);
+                var req = (HttpWebRequest)WebRequest.Create(UrlServico(url));
                 req.Method = "POST";
                 req.ContentType = "application/json";
                 req.Accept = "application/json";
@@ -387,7 +387,7 @@ namespace NFSeInterop
                 ServicePointManager.Expect100Continue = true;
                 try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { }
 
-                var req = (HttpWebRequest)WebRequest.Create(url);
+                var req = (HttpWebRequest)WebRequest.Create(UrlServico(url));
                 req.Method = "GET";
                 req.Accept = "application/json";
                 req.ClientCertificates.Add(cert);
@@ -463,7 +463,7 @@ namespace NFSeInterop
                 ServicePointManager.Expect100Continue = true;
                 try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { }
 
-                var req = (HttpWebRequest)WebRequest.Create(url);
+                var req = (HttpWebRequest)WebRequest.Create(UrlServico(url));
                 req.Method = "GET";
                 req.Accept = "application/json";
                 req.ClientCertificates.Add(cert);
@@ -585,6 +585,13 @@ namespace NFSeInterop
 
                 return Convert.ToBase64String(ms.ToArray());
             }
+        }
+        // Com NFSE_URL_BASE definida (por exemplo http://127.0.0.1:8080), o esquema e o host da URL
+        // passam a ser os dela; sem ela, a URL fica como está.
+        private static string UrlServico(string url)
+        {
+            string urlBase = Environment.GetEnvironmentVariable("NFSE_URL_BASE");
+            return string.IsNullOrEmpty(urlBase) ? url : urlBase.TrimEnd('/') + new Uri(url).PathAndQuery;
         }
         private static X509Certificate2 ObterCertificado(string thumbprint)
         {

@@ -55,10 +55,10 @@ namespace nfseNacional
             try
             {
                 msgProcessando = new frmMsgProcessando();
-                // The send runs on a pool thread while ShowDialog below keeps the UI thread
-                // pumping messages. This way the "processing" form stays responsive and is closed
-                // by the task when it finishes.
-                Task.Run(async () =>
+                // The send runs on a pool thread, started once ShowDialog below has shown the form,
+                // while the UI thread keeps pumping messages. This way the "processing" form stays
+                // responsive and its handle exists when the task closes it.
+                msgProcessando.Shown += (s, e) => Task.Run(async () =>
                 {
                     try
                     {
@@ -160,7 +160,7 @@ namespace nfseNacional
 
             // tpAmb 2 selects the restricted-production host, and any other value selects
             // production.
-            var options = new RestClientOptions(tpAmb == 2 ? @"https://sefin.producaorestrita.nfse.gov.br" : @"https://sefin.nfse.gov.br")
+            var options = new RestClientOptions(util.UrlServico(tpAmb == 2 ? @"https://sefin.producaorestrita.nfse.gov.br" : @"https://sefin.nfse.gov.br"))
             {
                 ClientCertificates = new X509CertificateCollection { certificado },
             };
@@ -274,7 +274,7 @@ namespace nfseNacional
                     ServicePointManager.DefaultConnectionLimit = 9999;
                     ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
-                    var options = new RestClientOptions(tpAmb == 2 ? @"https://sefin.producaorestrita.nfse.gov.br" : @"https://sefin.nfse.gov.br")
+                    var options = new RestClientOptions(util.UrlServico(tpAmb == 2 ? @"https://sefin.producaorestrita.nfse.gov.br" : @"https://sefin.nfse.gov.br"))
                     {
                         ClientCertificates = new X509CertificateCollection { certificado },
                     };
@@ -343,7 +343,7 @@ namespace nfseNacional
 				ServicePointManager.DefaultConnectionLimit = 9999;
 				ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
-				var options = new RestClientOptions(tpAmb == 2 ? @"https://sefin.producaorestrita.nfse.gov.br" : @"https://sefin.nfse.gov.br")
+				var options = new RestClientOptions(util.UrlServico(tpAmb == 2 ? @"https://sefin.producaorestrita.nfse.gov.br" : @"https://sefin.nfse.gov.br"))
 				{
 					ClientCertificates = new X509CertificateCollection { certificado },
 				};
@@ -483,7 +483,7 @@ namespace nfseNacional
 					ServicePointManager.DefaultConnectionLimit = 9999;
 					ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
-					var options = new RestClientOptions(tpAmb == 2 ? @"https://sefin.producaorestrita.nfse.gov.br" : @"https://sefin.nfse.gov.br")
+					var options = new RestClientOptions(util.UrlServico(tpAmb == 2 ? @"https://sefin.producaorestrita.nfse.gov.br" : @"https://sefin.nfse.gov.br"))
 					{
 						ClientCertificates = new X509CertificateCollection { certificado },
 					};
@@ -562,7 +562,7 @@ namespace nfseNacional
 					ServicePointManager.DefaultConnectionLimit = 9999;
 					ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
-					var options = new RestClientOptions(tpAmb == 2 ? @"https://sefin.producaorestrita.nfse.gov.br" : @"https://sefin.nfse.gov.br")
+					var options = new RestClientOptions(util.UrlServico(tpAmb == 2 ? @"https://sefin.producaorestrita.nfse.gov.br" : @"https://sefin.nfse.gov.br"))
 					{
 						ClientCertificates = new X509CertificateCollection { certificado },
 					};
@@ -620,7 +620,7 @@ namespace nfseNacional
 
             // The PDF comes from the adn host rather than the sefin host used by the other calls.
             // tpAmb 2 again selects restricted production.
-            var options = new RestClientOptions(tpAmb == 2 ? @"https://adn.producaorestrita.nfse.gov.br" : @"https://adn.nfse.gov.br")
+            var options = new RestClientOptions(util.UrlServico(tpAmb == 2 ? @"https://adn.producaorestrita.nfse.gov.br" : @"https://adn.nfse.gov.br"))
             {
                 ClientCertificates = new X509CertificateCollection { certificado },
             };
@@ -676,10 +676,9 @@ namespace nfseNacional
                     // only have come from this validation.
                     File.Delete(pathRetValidacao);
                 }
-                retorno = Util.ValidarXML(pathPrincipal, pathXML, pathSchema);
-                // The report is shown only when the validator returned true and also wrote a
-                // report file.
-                if (retorno && System.IO.File.Exists(pathRetValidacao))
+                retorno = Util.ValidarXML(pathPrincipal == string.Empty ? Application.StartupPath : pathPrincipal, pathXML, pathSchema);
+                // The report is shown when the validator returned false and wrote a report file.
+                if (!retorno && System.IO.File.Exists(pathRetValidacao))
                 {
                     StreamReader stream = new StreamReader(pathRetValidacao);
                     StringBuilder line = new StringBuilder();
@@ -716,9 +715,7 @@ namespace nfseNacional
 				string arqTexto = arqReader.ReadToEnd();
 				arqReader.Close();
 
-				// The whole XML text is passed here, whereas the issue, cancellation and
-				// replacement calls pass a file path.
-				retorno = Util.AssinarXML(pathPrincipal, arqTexto, certificado, tagURI, nDFSe);
+				retorno = Util.AssinarXML(pathPrincipal, pathArquivo, certificado, tagURI, nDFSe);
 			}
 			catch (Exception ex)
 			{

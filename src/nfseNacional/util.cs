@@ -13,6 +13,7 @@ using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
+using XMLSigNFe;
 
 namespace nfseNacional
 {
@@ -33,6 +34,14 @@ namespace nfseNacional
         private string _pathXML
         {
             get { return pathXMLGeral; }
+        }
+
+        // Com NFSE_URL_BASE definida (por exemplo http://127.0.0.1:8080), o esquema e o host da URL
+        // passam a ser os dela; sem ela, a URL fica como está.
+        public static string UrlServico(string url)
+        {
+            string urlBase = Environment.GetEnvironmentVariable("NFSE_URL_BASE");
+            return string.IsNullOrEmpty(urlBase) ? url : urlBase.TrimEnd('/') + new Uri(url).PathAndQuery;
         }
 
         public bool ValidarXML(string pathPrincipal, string pathXML, string pathSchema)
@@ -90,6 +99,7 @@ namespace nfseNacional
                     string nivel = args.Severity == XmlSeverityType.Warning ? "[Aviso]" : "[Erro]";
                     erros.Add($"{nivel} Linha {args.Exception.LineNumber}: {args.Message}");
                 };
+                xmlSettings.ValidationEventHandler += ValidationCallBack;
 
                 // 4. Processar XML
                 string conteudoXml = File.ReadAllText(pathXML);
