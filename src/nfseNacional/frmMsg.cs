@@ -16,7 +16,7 @@ namespace nfseNacional
             {
                 Multiline = true,
                 ReadOnly = true,
-                ScrollBars = ScrollBars.Both,
+                ScrollBars = ScrollBars.Vertical,
                 Dock = DockStyle.Fill
             };
             Controls.Add(txtMsg);

@@ -23,13 +23,16 @@ namespace NfseNacional.Tests
 
         static string Elemento(string arquivo, string nome) => XDocument.Load(arquivo).Descendants().First(e => e.Name.LocalName == nome).Value;
 
+        // O Id do infNFSe ou do infEvento do arquivo salvo.
+        static string Id(string arquivo) => XDocument.Load(arquivo).Root.Elements().First().Attribute("Id").Value;
+
         // Grava um DPS em gerados, emite-o e devolve a chave da NFS-e.
         string Emitir(string nome)
         {
             File.WriteAllText(Arquivo(@"gerados\" + nome + ".xml"), Ambiente.Dps(out _));
             string resposta = nfse.nfseEnviarXML(2, pasta, Ambiente.NroSerie, nome);
             Assert.StartsWith("200||", resposta);
-            return XDocument.Load(resposta.Substring(5)).Descendants().First(e => e.Name.LocalName == "infNFSe").Attribute("Id").Value.Substring(3);
+            return Id(resposta.Substring(5)).Substring(3);
         }
 
         [Fact]
@@ -65,7 +68,7 @@ namespace NfseNacional.Tests
             Assert.Equal("200||" + Arquivo(@"procNFSe\" + Mes + @"\7-procNFSe.xml"), resposta);
             string proc = resposta.Substring(5);
             int nDFSe = int.Parse(Elemento(proc, "nDFSe"));
-            Assert.Equal(nfse.ChaveAcessoNFSe("3550308", 2, Ambiente.Cnpj, nDFSe, 2612), XDocument.Load(proc).Root.Elements().First().Attribute("Id").Value);
+            Assert.Equal(nfse.ChaveAcessoNFSe("3550308", 2, Ambiente.Cnpj, nDFSe, 2612), Id(proc));
 
             Assert.StartsWith("erro||Arquivo inexistente!", nfse.nfseEnviarXML(2, pasta, Ambiente.NroSerie, "8"));
         }
@@ -76,7 +79,7 @@ namespace NfseNacional.Tests
             File.WriteAllText(Arquivo(@"gerados\1.xml"), Ambiente.Dps(out string id));
             string proc = nfse.nfseEnviarXML(2, pasta, Ambiente.NroSerie, "1").Substring(5);
 
-            Assert.Equal("200||NFS" + nfse.nfseConsultaChaveAcesso(2, id, Ambiente.NroSerie).Substring(5), "200||" + XDocument.Load(proc).Root.Elements().First().Attribute("Id").Value);
+            Assert.Equal("200||" + Id(proc).Substring(3), nfse.nfseConsultaChaveAcesso(2, id, Ambiente.NroSerie));
             Assert.Equal("404||Não foi gerada uma NFS-e com o identificador de DPS informado.", nfse.nfseConsultaChaveAcesso(2, "DPS0", Ambiente.NroSerie));
         }
 
@@ -101,7 +104,7 @@ namespace NfseNacional.Tests
 
             string resposta = nfse.nfseCancelar(2, pasta, Ambiente.NroSerie, chave);
             Assert.Equal("200||" + Arquivo(@"procNFSe\" + Mes + @"\Cancelamento-NFS" + chave + "-procEventoNFSe.xml"), resposta);
-            Assert.Equal("EVT" + chave + "101101001", XDocument.Load(resposta.Substring(5)).Root.Elements().First().Attribute("Id").Value);
+            Assert.Equal("EVT" + chave + "101101001", Id(resposta.Substring(5)));
             Assert.Equal("201||Cancelamento de NFS-e||1||Erro na emissão", nfse.nfseConsultar(2, Ambiente.NroSerie, chave, "101101", "1"));
 
             string segunda = nfse.nfseCancelar(2, pasta, Ambiente.NroSerie, chave);
@@ -118,7 +121,7 @@ namespace NfseNacional.Tests
             string resposta = nfse.nfseSubstituir(2, pasta, Ambiente.NroSerie, chave);
             Assert.Equal("200||" + Arquivo(@"procNFSe\" + Mes + @"\Substituicao-NFS" + chave + "-procEventoNFSe.xml"), resposta);
             Assert.Equal(chave, Elemento(resposta.Substring(5), "chSubstda"));
-            string nova = XDocument.Load(resposta.Substring(5)).Root.Elements().First().Attribute("Id").Value.Substring(3);
+            string nova = Id(resposta.Substring(5)).Substring(3);
             Assert.Equal("200||101||" + nova.Substring(23, 13).TrimStart('0'), nfse.nfseConsultar(2, Ambiente.NroSerie, nova, "", ""));
         }
 
