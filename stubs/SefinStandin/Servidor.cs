@@ -23,7 +23,7 @@ namespace SefinStandin
 
         class Nfse
         {
-            public string chave, idDps, xml, documento, dhProc;
+            public string chave, xml, documento, dhProc;
             public int numero, tpAmb;
             public Dictionary<string, string> eventos = new Dictionary<string, string>();
         }
@@ -65,11 +65,6 @@ namespace SefinStandin
                     lock (this) Atender(ctx);
                 }
             }) { IsBackground = true }.Start();
-        }
-
-        public void Parar()
-        {
-            listener.Close();
         }
 
         void Atender(HttpListenerContext ctx)
@@ -172,7 +167,7 @@ namespace SefinStandin
                          + n.ToString("D13") + anoMes + n.ToString("D9");
             chave += DigitoModulo11(chave);
 
-            var nfse = new Nfse { chave = chave, idDps = id, numero = n, tpAmb = tpAmb, documento = documento, dhProc = Agora() };
+            var nfse = new Nfse { chave = chave, numero = n, tpAmb = tpAmb, documento = documento, dhProc = Agora() };
             nfse.xml = "<NFSe xmlns=\"" + NS + "\" versao=\"1.00\"><infNFSe Id=\"NFS" + chave + "\"><nNFSe>" + n + "</nNFSe><nDFSe>" + n
                      + "</nDFSe><cStat>" + (chSubstda != null ? "101" : "100") + "</cStat><dhProc>" + nfse.dhProc + "</dhProc>"
                      + doc.DocumentElement.OuterXml + "</infNFSe></NFSe>";
