@@ -114,6 +114,7 @@ namespace nfseNacional
             catch (Exception ex)
             {
                 erros.Add($"Erro Crítico: {ex.Message}");
+                ret = false;
             }
 
             return ret;

@@ -36,6 +36,10 @@ namespace NfseNacional.Tests
             Assert.Contains("'verAplic'", relatorio);
 
             Assert.False(nfse.ValidarArquivoXML(Ambiente.PastaPrincipal(), bom, ""));
+
+            string cortado = Path.Combine(pasta, "cortado.xml");
+            File.WriteAllText(cortado, File.ReadAllText(bom).Remove(File.ReadAllText(bom).Length / 2));
+            Assert.False(nfse.ValidarArquivoXML(pasta, cortado, ""));
         }
     }
 }
