@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Web;
 using System.IO.Compression;
 using System.Xml;
 using System.Xml.Serialization;
@@ -62,7 +63,7 @@ namespace NFSeInterop
 
                     string saida = "{\"tipo\":\"" + sTipo + "\",\"status\":\"" + statusHttp + "\",\"TipoAmbiente\":\"" + ambiente
                                 + "\",\"VersaoAplicativo\":\"" + VersaoAplicativo + "\",\"dataHoraProcessamento\": \"" + dataHoraProcessamento
-                                + "\",\"ChaveAcesso\":\"" + ChaveAcesso + "\",}";
+                                + "\",\"ChaveAcesso\":\"" + ChaveAcesso + "\"}";
 
                     return saida;
                 }
@@ -107,7 +108,7 @@ namespace NFSeInterop
             {
                 string xToma = Chave.Substring(9, 14);
                 string dhEvento = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz");
-                string xmlCanc = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + "<pedRegEvento xmlns=\"http://www.sped.fazenda.gov.br/nfse\" versao=\"1.01\">" + "<infPedReg  Id=\"PRE" + Chave + "101101\">" + "<tpAmb>" + ambiente + "</tpAmb>" + "<verAplic>" + cVersão + "</verAplic>" + "<dhEvento>" + dhEvento + "</dhEvento>" + "<CNPJAutor>" + xToma + "</CNPJAutor>" + "<chNFSe>" + Chave + "</chNFSe>" + "<e101101>" + "<xDesc>Cancelamento de NFS-e</xDesc>" + "<cMotivo>" + cMotivo + "</cMotivo>" + "<xMotivo>" + xMotivo + "</xMotivo>" + "</e101101>" + "</infPedReg>" + "</pedRegEvento>";
+                string xmlCanc = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + "<pedRegEvento xmlns=\"http://www.sped.fazenda.gov.br/nfse\" versao=\"1.01\">" + "<infPedReg  Id=\"PRE" + Chave + "101101\">" + "<tpAmb>" + ambiente + "</tpAmb>" + "<verAplic>" + cVersão + "</verAplic>" + "<dhEvento>" + dhEvento + "</dhEvento>" + "<CNPJAutor>" + xToma + "</CNPJAutor>" + "<chNFSe>" + Chave + "</chNFSe>" + "<e101101>" + "<xDesc>Cancelamento de NFS-e</xDesc>" + "<cMotivo>" + cMotivo + "</cMotivo>" + "<xMotivo>" + System.Security.SecurityElement.Escape(xMotivo) + "</xMotivo>" + "</e101101>" + "</infPedReg>" + "</pedRegEvento>";
                 string signed = AssinarXml(xmlCanc, thumbprint);
                 string gZipB64Enviar = CompactarParaBase64(signed);
                 string body = "{\"pedidoRegistroEventoXmlGZipB64\":\"" + gZipB64Enviar + "\"}";
@@ -330,7 +331,7 @@ namespace NFSeInterop
                 string saida = "{\"tipo\":\"" + sTipo + "\",\"status\":\"" + cStat + "\",\"TipoAmbiente\":\"" + ambiente
                         + "\",\"VersaoAplicativo\":\"" + VersaoAplicativo + "\",\"dataHoraProcessamento\": \"" + dataHoraProcessamento
                         + "\",\"mensagem\": \"" + Mensagem + "\",\"codigo\": \"" + Codigo + "\",\"descricao\": \"" + Descricao
-                        + "\",\"complemento\": \"" + Complemento + "\"\"geral\": \"" + bodyErro + wex + "\"}";
+                        + "\",\"complemento\": \"" + Complemento + "\",\"geral\": \"" + HttpUtility.JavaScriptStringEncode(bodyErro + wex) + "\"}";
 
                 return saida;
             }
@@ -351,9 +352,9 @@ namespace NFSeInterop
                 string sTipo = "Enviar DPS ex";
                 string saida = "{\"tipo\":\"" + sTipo + "\",\"status\":\"" + cStat + "\",\"TipoAmbiente\":\"" + ambiente
                         + "\",\"VersaoAplicativo\":\"" + VersaoAplicativo + "\",\"dataHoraProcessamento\": \"" + dataHoraProcessamento
-                        + "\",\"mensagem\": \"" + ex + "\",\"codigo\": \"" + Codigo + "\",\"descricao\": \"" + Descricao
-                        + "\",\"complemento\": \"" + Complemento + "\""
-                        + "\"geral\": \"" + ex + "\"}";
+                        + "\",\"mensagem\": \"" + HttpUtility.JavaScriptStringEncode(ex.ToString()) + "\",\"codigo\": \"" + Codigo + "\",\"descricao\": \"" + Descricao
+                        + "\",\"complemento\": \"" + Complemento + "\","
+                        + "\"geral\": \"" + HttpUtility.JavaScriptStringEncode(ex.ToString()) + "\"}";
                 return saida;
             }
         }
@@ -412,7 +413,7 @@ namespace NFSeInterop
 
                     string saida = "{\"tipo\":\"" + sTipo + "\",\"status\":\"" + statusHttp + "\",\"TipoAmbiente\":\"" + ambiente
                                 + "\",\"VersaoAplicativo\":\"" + VersaoAplicativo + "\",\"dataHoraProcessamento\": \"" + dataHoraProcessamento
-                                + "\",\"ChaveAcesso\":\"" + chaveAcesso + "\",}";
+                                + "\",\"ChaveAcesso\":\"" + chaveAcesso + "\"}";
 
                     return saida;
                 }

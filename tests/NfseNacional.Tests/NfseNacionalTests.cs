@@ -2,7 +2,8 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
-using System.Text.RegularExpressions;
+using System.Collections.Generic;
+using System.Web.Script.Serialization;
 using NFSeInterop;
 using Xunit;
 
@@ -14,7 +15,8 @@ namespace NfseNacional.Tests
 
         public NfseNacionalTests() { Ambiente.Iniciar(); }
 
-        static string Campo(string json, string campo) => Regex.Match(json, "\"" + campo + "\":\\s*\"([^\"]*)\"").Groups[1].Value;
+        // Lê o campo da resposta como JSON: uma resposta que não é JSON válido faz o teste falhar.
+        static string Campo(string json, string campo) => Convert.ToString(((Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(json))[campo]);
 
         string Emitir(out string idDps)
         {
@@ -96,7 +98,7 @@ namespace NfseNacional.Tests
         public void Certificado_que_nenhum_repositorio_tem()
         {
             Assert.Equal("{\"erro\":\"Certificado não encontrado\"}", nfse.ConsultarNFSe("1", "00", "2"));
-            Assert.Contains("Certificado não encontrado", nfse.EnviarDPS(Ambiente.Dps(out _), "00", "2"));
+            Assert.Contains("Certificado não encontrado", Campo(nfse.EnviarDPS(Ambiente.Dps(out _), "00", "2"), "mensagem"));
         }
     }
 }
