@@ -164,7 +164,7 @@ namespace nfseNacional
             {
                 ClientCertificates = new X509CertificateCollection { certificado },
             };
-            var client = new RestClient(options);
+            using var client = new RestClient(options);
             var request = new RestRequest(@"/SefinNacional/dps/"+ChaveNFSE, Method.Get);
             request.AddHeader("Accept", "application/json");
             var response = client.Execute(request);
@@ -309,8 +309,8 @@ namespace nfseNacional
                             }                            
                         }
                         // On success the result is "200||" followed by the full path of the saved
-                        // NFS-e XML.
-                        return "200||" + caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\" + nDFSe + "-procNFSe.xml";
+                        // NFS-e XML. When no file could be saved, the response body is returned as an error.
+                        return File.Exists(caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\" + nDFSe + "-procNFSe.xml") ? "200||" + caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\" + nDFSe + "-procNFSe.xml" : "erro||" + response.Content;
                     }
                     else
                     {
@@ -513,7 +513,7 @@ namespace nfseNacional
 								arqXML.Dispose();
 							}
 						}
-						return "200||" + caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Cancelamento-NFS" + chaveAcesso + "-procEventoNFSe.xml";
+						return File.Exists(caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Cancelamento-NFS" + chaveAcesso + "-procEventoNFSe.xml") ? "200||" + caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Cancelamento-NFS" + chaveAcesso + "-procEventoNFSe.xml" : "erro||" + response.Content;
 					}
 					else
 					{
@@ -590,7 +590,7 @@ namespace nfseNacional
 								arqXML.Dispose();
 							}
 						}
-						return "200||" + caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Substituicao-NFS" + chaveAcesso + "-procEventoNFSe.xml";
+						return File.Exists(caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Substituicao-NFS" + chaveAcesso + "-procEventoNFSe.xml") ? "200||" + caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Substituicao-NFS" + chaveAcesso + "-procEventoNFSe.xml" : "erro||" + response.Content;
 					}
 					else
 					{

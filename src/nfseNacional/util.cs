@@ -239,7 +239,7 @@ namespace nfseNacional
             }
             catch (Exception ex)
             {
-                return "Erro ao processar: " + ex.Message;
+                throw new Exception("Erro ao processar: " + ex.Message, ex);
             }
         }
 
@@ -282,8 +282,8 @@ namespace nfseNacional
         public string RetornaValorTag(string xml, string tag)
         {
             var param1 = "<" + tag + "\\b[^>]*>(.*?)</" + tag + ">";
-            Regex rg = new Regex(param1);
-            return rg.Match(xml).Value.Replace("</" + tag + ">", string.Empty).Replace("<" + tag + ">", string.Empty).Trim();
+            Regex rg = new Regex(param1, RegexOptions.Singleline);
+            return rg.Match(xml).Groups[1].Value.Trim();
         }
 
         public string TirarAcentos(string texto)
