@@ -1,6 +1,5 @@
 using System.IO;
 using System.Threading;
-using System.Threading.Tasks;
 using nfseNacional;
 using Xunit;
 
@@ -13,7 +12,7 @@ namespace NfseNacional.Tests
         public ValidacaoTests() { Ambiente.Iniciar(); }
 
         [Fact]
-        public async Task ValidarArquivoXML_com_os_schemas_da_build()
+        public void ValidarArquivoXML_com_os_schemas_da_build()
         {
             string pasta = Ambiente.PastaPrincipal();
             Directory.CreateDirectory(Path.Combine(pasta, "nfseNacional", "schemas"));
@@ -23,15 +22,17 @@ namespace NfseNacional.Tests
             File.WriteAllText(bom, Ambiente.Dps(out _));
             File.WriteAllText(ruim, File.ReadAllText(bom).Replace("<verAplic>1.0</verAplic>", ""));
 
+            // Espera-se a janela com .Result, não com await: depois de um ShowDialog o contexto de sincronização
+            // desta thread é o do Windows Forms, que já não tem laço de mensagens, e o await não voltaria.
             var cancelar = new CancellationTokenSource();
             var janela = Ambiente.FecharJanela("frmMsg", cancelar.Token);
             Assert.True(nfse.ValidarArquivoXML(pasta, bom, ""));
             cancelar.Cancel();
-            Assert.Null(await janela);
+            Assert.Null(janela.Result);
 
             janela = Ambiente.FecharJanela("frmMsg");
             Assert.False(nfse.ValidarArquivoXML(pasta, ruim, ""));
-            string relatorio = await janela;
+            string relatorio = janela.Result;
             Assert.StartsWith("* [ERRO] Linha: 1", relatorio);
             Assert.Contains("'verAplic'", relatorio);
 
