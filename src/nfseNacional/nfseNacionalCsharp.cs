@@ -212,32 +212,31 @@ namespace nfseNacional
         {
             // The weights run 2 to 9 and then repeat, starting at the rightmost digit. There are
             // 49 entries, which is why the key can be at most 49 characters.
-            int[] m_sequencia = new int[] { 2, 3, 4, 5, 6, 7, 8, 9, 2, 3, 4, 5, 6, 7, 8, 9, 2, 3, 4, 5, 6, 7, 8, 9, 2, 3, 4, 5, 6, 7, 8, 9, 2, 3, 4, 5, 6, 7, 8, 9, 2, 3, 4, 5, 6, 7, 8, 9, 2 };
-            string input = chave;
-            if (input.Length > 49)
+            int[] pesos = new int[] { 2, 3, 4, 5, 6, 7, 8, 9, 2, 3, 4, 5, 6, 7, 8, 9, 2, 3, 4, 5, 6, 7, 8, 9, 2, 3, 4, 5, 6, 7, 8, 9, 2, 3, 4, 5, 6, 7, 8, 9, 2, 3, 4, 5, 6, 7, 8, 9, 2 };
+            if (chave.Length > 49)
             {
                 throw new System.Exception("Número não suportado pela função!");
             }
             else
             {
-                int num = 0;
-                int num2 = 0;
-                for (int i = input.Length - 1; i >= 0; i--)
+                int soma = 0;
+                int indicePeso = 0;
+                for (int i = chave.Length - 1; i >= 0; i--)
                 {
                     // Every character must be a decimal digit, because Convert.ToInt32 throws
                     // FormatException on anything else, including the letters of an "NFS" prefix.
-                    num += Convert.ToInt32(input[i].ToString()) * m_sequencia[num2];
-                    num2++;
+                    soma += Convert.ToInt32(chave[i].ToString()) * pesos[indicePeso];
+                    indicePeso++;
                 }
                 // This is a modulo-11 check digit. For the key "12", the weights from the right
                 // give 2*2 + 1*3 = 7, and 70 % 11 = 4, so the digit is 4. A remainder of 10 cannot
                 // be written as one digit, so it is mapped to 0.
-                int num3 = ((num * 10) % 11);
-                if (num3 >= 10)
+                int digito = (soma * 10) % 11;
+                if (digito >= 10)
                 {
-                    num3 = 0;
+                    digito = 0;
                 }
-                return num3;
+                return digito;
             }
         }
         //---------------------------------------------------------------------------------------------------
