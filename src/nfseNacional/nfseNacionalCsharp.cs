@@ -248,7 +248,7 @@ namespace nfseNacional
             certificado = cert.BuscaNroSerie(noSerieCert);
 
             string arquivoDescompactar = string.Empty;
-            string caminhoPDF = string.Empty;
+            string caminhoProcNFSe = string.Empty;
 
             try
             {
@@ -290,18 +290,18 @@ namespace nfseNacional
                         if (!String.IsNullOrEmpty(retorno_processamento.NfseXmlGZipB64))
                         {
                             arquivoDescompactar = Util.DescomprimirGzipBase64(retorno_processamento.NfseXmlGZipB64);
-                            caminhoPDF = pathPrincipal + @"\nfseNacional\" + @"arquivos\procNFSe";
+                            caminhoProcNFSe = pathPrincipal + @"\nfseNacional\" + @"arquivos\procNFSe";
                             // Returned files are grouped by the current month in a folder named
                             // MMyyyy, for example "032024". The folder is computed from the clock
                             // at each use, so a call that straddles the month boundary can use two
                             // different folders.
-                            if (Util.Diretorio(caminhoPDF) && Util.Diretorio(caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now)))
+                            if (Util.Diretorio(caminhoProcNFSe) && Util.Diretorio(caminhoProcNFSe + @"\" + string.Format("{00:MMyyyy}", DateTime.Now)))
                             {
                                 // Any earlier file for the same DPS number is removed first, so
                                 // the file always holds the latest returned NFS-e.
-                                if (File.Exists(caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\" + nDFSe + "-procNFSe.xml"))
-                                { File.Delete(caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\" + nDFSe + "-procNFSe.xml"); }
-                                StreamWriter arqXML = File.CreateText(caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\" + nDFSe + "-procNFSe.xml");
+                                if (File.Exists(caminhoProcNFSe + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\" + nDFSe + "-procNFSe.xml"))
+                                { File.Delete(caminhoProcNFSe + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\" + nDFSe + "-procNFSe.xml"); }
+                                StreamWriter arqXML = File.CreateText(caminhoProcNFSe + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\" + nDFSe + "-procNFSe.xml");
                                 arqXML.Write(arquivoDescompactar);
                                 arqXML.Close();
                                 arqXML.Dispose();
@@ -309,7 +309,7 @@ namespace nfseNacional
                         }
                         // On success the result is "200||" followed by the full path of the saved
                         // NFS-e XML. When no file could be saved, the response body is returned as an error.
-                        return File.Exists(caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\" + nDFSe + "-procNFSe.xml") ? "200||" + caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\" + nDFSe + "-procNFSe.xml" : "erro||" + response.Content;
+                        return File.Exists(caminhoProcNFSe + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\" + nDFSe + "-procNFSe.xml") ? "200||" + caminhoProcNFSe + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\" + nDFSe + "-procNFSe.xml" : "erro||" + response.Content;
                     }
                     else
                     {
@@ -334,7 +334,7 @@ namespace nfseNacional
 			X509Certificate2 certificado = new X509Certificate2();
 			certificado = cert.BuscaNroSerie(noSerieCert);
 			string retorno;
-			string arquivoPDF = string.Empty;
+			string dadosEvento = string.Empty;
 
 			try
 			{
@@ -413,12 +413,12 @@ namespace nfseNacional
 								{
 									// The result is "xDesc||cMotivo||xMotivo" taken from the
 									// event. A missing element leaves its slot empty.
-									arquivoPDF = xe101101.Elements().FirstOrDefault(x => x.Name.LocalName == "xDesc")?.Value + "||" + xe101101.Elements().FirstOrDefault(x => x.Name.LocalName == "cMotivo")?.Value + "||" + xe101101.Elements().FirstOrDefault(x => x.Name.LocalName == "xMotivo")?.Value;
+									dadosEvento = xe101101.Elements().FirstOrDefault(x => x.Name.LocalName == "xDesc")?.Value + "||" + xe101101.Elements().FirstOrDefault(x => x.Name.LocalName == "cMotivo")?.Value + "||" + xe101101.Elements().FirstOrDefault(x => x.Name.LocalName == "xMotivo")?.Value;
                                 }
 							}
 							// Event queries report "201", with the event details appended when a
 							// 101101 event was found.
-							retorno = "201||"+arquivoPDF;
+							retorno = "201||"+dadosEvento;
                         }
 						else { retorno = "201"; }
                     }
@@ -460,7 +460,7 @@ namespace nfseNacional
 			X509Certificate2 certificado = new X509Certificate2();
 			certificado = cert.BuscaNroSerie(noSerieCert);
 
-			string caminhoPDF = string.Empty;
+			string caminhoProcNFSe = string.Empty;
 
 			try
 			{
@@ -498,21 +498,21 @@ namespace nfseNacional
 						if (!String.IsNullOrEmpty(retorno_processamento.eventoXmlGZipB64))
 						{
 							arquivoDescompactar = Util.DescomprimirGzipBase64(retorno_processamento.eventoXmlGZipB64);
-							caminhoPDF = pathPrincipal + @"\nfseNacional\" + @"arquivos\procNFSe";
-							if (Util.Diretorio(caminhoPDF) && Util.Diretorio(caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now)))
+							caminhoProcNFSe = pathPrincipal + @"\nfseNacional\" + @"arquivos\procNFSe";
+							if (Util.Diretorio(caminhoProcNFSe) && Util.Diretorio(caminhoProcNFSe + @"\" + string.Format("{00:MMyyyy}", DateTime.Now)))
 							{
 								// The file name carries the "Cancelamento-NFS" prefix, so a
 								// cancellation never overwrites the NFS-e XML of the same key in
 								// that month's folder.
-								if (File.Exists(caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Cancelamento-NFS" + chaveAcesso + "-procEventoNFSe.xml"))
-								{ File.Delete(caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Cancelamento-NFS" + chaveAcesso + "-procEventoNFSe.xml"); }
-								StreamWriter arqXML = File.CreateText(caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Cancelamento-NFS" + chaveAcesso + "-procEventoNFSe.xml");
+								if (File.Exists(caminhoProcNFSe + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Cancelamento-NFS" + chaveAcesso + "-procEventoNFSe.xml"))
+								{ File.Delete(caminhoProcNFSe + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Cancelamento-NFS" + chaveAcesso + "-procEventoNFSe.xml"); }
+								StreamWriter arqXML = File.CreateText(caminhoProcNFSe + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Cancelamento-NFS" + chaveAcesso + "-procEventoNFSe.xml");
 								arqXML.Write(arquivoDescompactar);
 								arqXML.Close();
 								arqXML.Dispose();
 							}
 						}
-						return File.Exists(caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Cancelamento-NFS" + chaveAcesso + "-procEventoNFSe.xml") ? "200||" + caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Cancelamento-NFS" + chaveAcesso + "-procEventoNFSe.xml" : "erro||" + response.Content;
+						return File.Exists(caminhoProcNFSe + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Cancelamento-NFS" + chaveAcesso + "-procEventoNFSe.xml") ? "200||" + caminhoProcNFSe + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Cancelamento-NFS" + chaveAcesso + "-procEventoNFSe.xml" : "erro||" + response.Content;
 					}
 					else
 					{
@@ -538,7 +538,7 @@ namespace nfseNacional
 			X509Certificate2 certificado = new X509Certificate2();
 			certificado = cert.BuscaNroSerie(noSerieCert);
 
-			string caminhoPDF = string.Empty; 
+			string caminhoProcNFSe = string.Empty; 
 
 			try
 			{
@@ -576,20 +576,20 @@ namespace nfseNacional
 						if (!String.IsNullOrEmpty(retorno_processamento.NfseXmlGZipB64))
 						{
 							arquivoDescompactar = Util.DescomprimirGzipBase64(retorno_processamento.NfseXmlGZipB64);
-							caminhoPDF = pathPrincipal + @"\nfseNacional\" + @"arquivos\procNFSe";
-							if (Util.Diretorio(caminhoPDF) && Util.Diretorio(caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now)))
+							caminhoProcNFSe = pathPrincipal + @"\nfseNacional\" + @"arquivos\procNFSe";
+							if (Util.Diretorio(caminhoProcNFSe) && Util.Diretorio(caminhoProcNFSe + @"\" + string.Format("{00:MMyyyy}", DateTime.Now)))
 							{
 								// The "Substituicao-NFS" prefix keeps the returned XML apart from
 								// the cancellation and issue files in the same folder.
-								if (File.Exists(caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Substituicao-NFS" + chaveAcesso + "-procEventoNFSe.xml"))
-								{ File.Delete(caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Substituicao-NFS" + chaveAcesso + "-procEventoNFSe.xml"); }
-								StreamWriter arqXML = File.CreateText(caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Substituicao-NFS" + chaveAcesso + "-procEventoNFSe.xml");
+								if (File.Exists(caminhoProcNFSe + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Substituicao-NFS" + chaveAcesso + "-procEventoNFSe.xml"))
+								{ File.Delete(caminhoProcNFSe + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Substituicao-NFS" + chaveAcesso + "-procEventoNFSe.xml"); }
+								StreamWriter arqXML = File.CreateText(caminhoProcNFSe + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Substituicao-NFS" + chaveAcesso + "-procEventoNFSe.xml");
 								arqXML.Write(arquivoDescompactar);
 								arqXML.Close();
 								arqXML.Dispose();
 							}
 						}
-						return File.Exists(caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Substituicao-NFS" + chaveAcesso + "-procEventoNFSe.xml") ? "200||" + caminhoPDF + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Substituicao-NFS" + chaveAcesso + "-procEventoNFSe.xml" : "erro||" + response.Content;
+						return File.Exists(caminhoProcNFSe + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Substituicao-NFS" + chaveAcesso + "-procEventoNFSe.xml") ? "200||" + caminhoProcNFSe + @"\" + string.Format("{00:MMyyyy}", DateTime.Now) + @"\Substituicao-NFS" + chaveAcesso + "-procEventoNFSe.xml" : "erro||" + response.Content;
 					}
 					else
 					{
