@@ -149,8 +149,7 @@ namespace nfseNacional
         {
             string retorno = string.Empty;
             Certificado cert = new Certificado();
-            X509Certificate2 certificado = new X509Certificate2();
-            certificado = cert.BuscaNroSerie(noSerieCert);
+            X509Certificate2 certificado = cert.BuscaNroSerie(noSerieCert);
 
             // These ServicePointManager settings are process-wide. They affect every HTTP
             // connection in the host process, not only this request.
@@ -244,8 +243,7 @@ namespace nfseNacional
         {
             string retorno = string.Empty;
             Certificado cert = new Certificado();
-            X509Certificate2 certificado = new X509Certificate2();
-            certificado = cert.BuscaNroSerie(noSerieCert);
+            X509Certificate2 certificado = cert.BuscaNroSerie(noSerieCert);
 
             string arquivoDescompactar = string.Empty;
             string caminhoProcNFSe = string.Empty;
@@ -323,7 +321,7 @@ namespace nfseNacional
             }
             catch (Exception ex)
             {
-                return "erro||" + ex.Message.ToString();
+                return "erro||" + ex.Message;
             }
         }
         //---------------------------------------------------------------------------------------------------
@@ -331,8 +329,7 @@ namespace nfseNacional
 		{
 			Certificado cert = new Certificado();
 			string arquivoDescompactar = string.Empty;
-			X509Certificate2 certificado = new X509Certificate2();
-			certificado = cert.BuscaNroSerie(noSerieCert);
+			X509Certificate2 certificado = cert.BuscaNroSerie(noSerieCert);
 			string retorno;
 			string dadosEvento = string.Empty;
 
@@ -401,7 +398,7 @@ namespace nfseNacional
 							{
 								// Only events of type 101101 are read. If several are present, the
 								// last one in the list wins.
-								if (eve.tipoEvento.ToString() == "101101")
+								if (eve.tipoEvento == 101101)
 								{
 									arquivoDescompactar = Util.DescompactarGzipBase64(eve.arquivoXml);
 								}
@@ -447,7 +444,7 @@ namespace nfseNacional
 			}
 			catch (Exception ex)
 			{
-				retorno = "erro||" + ex.Message.ToString();
+				retorno = "erro||" + ex.Message;
 			}
 			return retorno;
 		}
@@ -457,8 +454,7 @@ namespace nfseNacional
 			string retorno = string.Empty;
 			Certificado cert = new Certificado();
 			string arquivoDescompactar = string.Empty;
-			X509Certificate2 certificado = new X509Certificate2();
-			certificado = cert.BuscaNroSerie(noSerieCert);
+			X509Certificate2 certificado = cert.BuscaNroSerie(noSerieCert);
 
 			string caminhoProcNFSe = string.Empty;
 
@@ -526,7 +522,7 @@ namespace nfseNacional
 			}
 			catch (Exception ex)
 			{
-				return "erro||" + ex.Message.ToString();
+				return "erro||" + ex.Message;
 			}
 		}
 		//---------------------------------------------------------------------------------------------------
@@ -535,8 +531,7 @@ namespace nfseNacional
 			string retorno = string.Empty;
 			Certificado cert = new Certificado();
 			string arquivoDescompactar = string.Empty;
-			X509Certificate2 certificado = new X509Certificate2();
-			certificado = cert.BuscaNroSerie(noSerieCert);
+			X509Certificate2 certificado = cert.BuscaNroSerie(noSerieCert);
 
 			string caminhoProcNFSe = string.Empty; 
 
@@ -603,15 +598,14 @@ namespace nfseNacional
 			}
 			catch (Exception ex)
 			{
-				return "erro||" + ex.Message.ToString();
+				return "erro||" + ex.Message;
 			}
 		}
 		//---------------------------------------------------------------------------------------------------
 		public string nfseDanfe(int tpAmb, string pathPrincipal, string noSerieCert, string chaveDFSE)
         {
             Certificado cert = new Certificado();
-            X509Certificate2 certificado = new X509Certificate2();
-            certificado = cert.BuscaNroSerie(noSerieCert);
+            X509Certificate2 certificado = cert.BuscaNroSerie(noSerieCert);
 
             ServicePointManager.Expect100Continue = true;
             ServicePointManager.DefaultConnectionLimit = 9999;
@@ -704,8 +698,7 @@ namespace nfseNacional
         public string AssinarArquivoXML(string pathPrincipal, string pathArquivo, string noSerieCert, string tagURI, string nDFSe)
         {
             Certificado cert = new Certificado();
-            X509Certificate2 certificado = new X509Certificate2();
-            certificado = cert.BuscaNroSerie(noSerieCert);
+            X509Certificate2 certificado = cert.BuscaNroSerie(noSerieCert);
             string retorno = string.Empty;
 
 			try
