@@ -30,10 +30,10 @@ namespace nfseNacional
         }
 
         public static bool ret;
-        string pathXMLGeral;
-        private string _pathXML
+        string pathPrincipalGeral;
+        private string _pathPrincipal
         {
-            get { return pathXMLGeral; }
+            get { return pathPrincipalGeral; }
         }
 
         // Com NFSE_URL_BASE definida (por exemplo http://127.0.0.1:8080), o esquema e o host da URL
@@ -48,7 +48,7 @@ namespace nfseNacional
         {
             List<string> erros = new List<string>();
             ret = true;
-            pathXMLGeral = pathPrincipal;
+            pathPrincipalGeral = pathPrincipal;
 
             // Configurações para o carregamento dos schemas (permite referenciar arquivos externos)
             XmlReaderSettings schemaSettings = new XmlReaderSettings();
@@ -137,11 +137,11 @@ namespace nfseNacional
 
             RegistryKey key = Registry.CurrentUser.OpenSubKey("nfe", true);
 
-            string pathArquivo = pathXMLGeral + @"\nfseNacional\arquivos\retornos\retValidacao.txt";
+            string pathArquivo = pathPrincipalGeral + @"\nfseNacional\arquivos\retornos\retValidacao.txt";
 
             ret = false;
             StreamWriter arqValidacao = new StreamWriter(pathArquivo, true);
-            string msgValida = (String.Format("Linha: {0}, Posição: {1} - {2}", args.Exception.LineNumber, args.Exception.LinePosition, args.Message));
+            string msgValida = String.Format("Linha: {0}, Posição: {1} - {2}", args.Exception.LineNumber, args.Exception.LinePosition, args.Message);
 
             if (args.Severity == XmlSeverityType.Warning)
                 arqValidacao.WriteLine("* " + TirarAcentos("[AVISO] " + msgValida));
@@ -173,20 +173,20 @@ namespace nfseNacional
 
         private static bool CheckSignatureNFe(XmlNodeList tagVal)
         {
-            var retSign = tagVal[0].OuterXml.ToString();
-            XmlDocument xmlDocssinatred = new XmlDocument();
-            xmlDocssinatred.PreserveWhitespace = true;
-            xmlDocssinatred.LoadXml(retSign);
+            var retSign = tagVal[0].OuterXml;
+            XmlDocument xmlDocAssinado = new XmlDocument();
+            xmlDocAssinado.PreserveWhitespace = true;
+            xmlDocAssinado.LoadXml(retSign);
 
-            SignedXml signedXml = new SignedXml(xmlDocssinatred);
-            XmlNodeList nodeList = xmlDocssinatred.GetElementsByTagName("Signature");
+            SignedXml signedXml = new SignedXml(xmlDocAssinado);
+            XmlNodeList nodeList = xmlDocAssinado.GetElementsByTagName("Signature");
             if (nodeList.Count == 0)
                 return false;
 
             signedXml.LoadXml((XmlElement)nodeList[0]);
-            var signature = signedXml.KeyInfo.GetEnumerator();
-            signature.MoveNext();
-            var keyInfoData = ((KeyInfoX509Data)signature.Current);
+            var clausulas = signedXml.KeyInfo.GetEnumerator();
+            clausulas.MoveNext();
+            var keyInfoData = (KeyInfoX509Data)clausulas.Current;
             var x509Certificate = (X509Certificate2)keyInfoData.Certificates[0];
             return signedXml.CheckSignature(x509Certificate.PublicKey.Key);
         }
@@ -226,8 +226,8 @@ namespace nfseNacional
         {
             try
             {
-                byte[] decodificacao1 = Convert.FromBase64String(entradaBase64);
-                string textoDecodificado = Encoding.UTF8.GetString(decodificacao1);
+                byte[] bytesDecodificados = Convert.FromBase64String(entradaBase64);
+                string textoDecodificado = Encoding.UTF8.GetString(bytesDecodificados);
 
                 // Se for a segunda camada, repetimos o processo
                 if (textoDecodificado.Trim().StartsWith("H4sI"))
@@ -235,7 +235,7 @@ namespace nfseNacional
                     return DescompactarBytes(Convert.FromBase64String(textoDecodificado));
                 }
 
-                return DescompactarBytes(decodificacao1);
+                return DescompactarBytes(bytesDecodificados);
             }
             catch (Exception ex)
             {
@@ -281,8 +281,8 @@ namespace nfseNacional
         /// <returns>conteúdo da tag</returns>  
         public string RetornaValorTag(string xml, string tag)
         {
-            var param1 = "<" + tag + "\\b[^>]*>(.*?)</" + tag + ">";
-            Regex rg = new Regex(param1, RegexOptions.Singleline);
+            var padrao = "<" + tag + "\\b[^>]*>(.*?)</" + tag + ">";
+            Regex rg = new Regex(padrao, RegexOptions.Singleline);
             return rg.Match(xml).Groups[1].Value.Trim();
         }
 
@@ -507,11 +507,11 @@ namespace nfseNacional
             return assDig.mensagemResultado;
         }
 
-        public static bool ValidaAssinatura(string dadosXML, string tag)
+        public static bool ValidaAssinatura(string arquivoXML, string tag)
         {
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.PreserveWhitespace = true;
-            xmlDoc.Load(dadosXML);
+            xmlDoc.Load(arquivoXML);
 
             if (xmlDoc.GetElementsByTagName(tag).Count != 0)
                 return CheckSignatureNFSe(xmlDoc.GetElementsByTagName(tag));
@@ -521,20 +521,20 @@ namespace nfseNacional
 
         private static bool CheckSignatureNFSe(XmlNodeList tagVal)
         {
-            var retSign = tagVal[0].OuterXml.ToString();
-            XmlDocument xmlDocssinatred = new XmlDocument();
-            xmlDocssinatred.PreserveWhitespace = true;
-            xmlDocssinatred.LoadXml(retSign);
+            var retSign = tagVal[0].OuterXml;
+            XmlDocument xmlDocAssinado = new XmlDocument();
+            xmlDocAssinado.PreserveWhitespace = true;
+            xmlDocAssinado.LoadXml(retSign);
 
-            SignedXml signedXml = new SignedXml(xmlDocssinatred);
-            XmlNodeList nodeList = xmlDocssinatred.GetElementsByTagName("Signature");
+            SignedXml signedXml = new SignedXml(xmlDocAssinado);
+            XmlNodeList nodeList = xmlDocAssinado.GetElementsByTagName("Signature");
             if (nodeList.Count == 0)
                 return false;
 
             signedXml.LoadXml((XmlElement)nodeList[0]);
-            var signature = signedXml.KeyInfo.GetEnumerator();
-            signature.MoveNext();
-            var keyInfoData = ((KeyInfoX509Data)signature.Current);
+            var clausulas = signedXml.KeyInfo.GetEnumerator();
+            clausulas.MoveNext();
+            var keyInfoData = (KeyInfoX509Data)clausulas.Current;
             var x509Certificate = (X509Certificate2)keyInfoData.Certificates[0];
             return signedXml.CheckSignature(x509Certificate.PublicKey.Key);
         }
@@ -551,7 +551,7 @@ namespace nfseNacional
             StreamReader textReader = new StreamReader(file);
             try
             {
-                report = (T)(mySerializer.Deserialize(textReader));
+                report = (T)mySerializer.Deserialize(textReader);
             }
             catch
             {
