@@ -106,9 +106,9 @@ namespace NFSeInterop
 
             try
             {
-                string xToma = Chave.Substring(9, 14);
+                string cnpjAutor = Chave.Substring(9, 14);
                 string dhEvento = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz");
-                string xmlCanc = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + "<pedRegEvento xmlns=\"http://www.sped.fazenda.gov.br/nfse\" versao=\"1.01\">" + "<infPedReg  Id=\"PRE" + Chave + "101101\">" + "<tpAmb>" + ambiente + "</tpAmb>" + "<verAplic>" + cVersão + "</verAplic>" + "<dhEvento>" + dhEvento + "</dhEvento>" + "<CNPJAutor>" + xToma + "</CNPJAutor>" + "<chNFSe>" + Chave + "</chNFSe>" + "<e101101>" + "<xDesc>Cancelamento de NFS-e</xDesc>" + "<cMotivo>" + cMotivo + "</cMotivo>" + "<xMotivo>" + System.Security.SecurityElement.Escape(xMotivo) + "</xMotivo>" + "</e101101>" + "</infPedReg>" + "</pedRegEvento>";
+                string xmlCanc = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + "<pedRegEvento xmlns=\"http://www.sped.fazenda.gov.br/nfse\" versao=\"1.01\">" + "<infPedReg  Id=\"PRE" + Chave + "101101\">" + "<tpAmb>" + ambiente + "</tpAmb>" + "<verAplic>" + cVersão + "</verAplic>" + "<dhEvento>" + dhEvento + "</dhEvento>" + "<CNPJAutor>" + cnpjAutor + "</CNPJAutor>" + "<chNFSe>" + Chave + "</chNFSe>" + "<e101101>" + "<xDesc>Cancelamento de NFS-e</xDesc>" + "<cMotivo>" + cMotivo + "</cMotivo>" + "<xMotivo>" + System.Security.SecurityElement.Escape(xMotivo) + "</xMotivo>" + "</e101101>" + "</infPedReg>" + "</pedRegEvento>";
                 string signed = AssinarXml(xmlCanc, thumbprint);
                 string gZipB64Enviar = CompactarParaBase64(signed);
                 string body = "{\"pedidoRegistroEventoXmlGZipB64\":\"" + gZipB64Enviar + "\"}";
@@ -132,11 +132,11 @@ namespace NFSeInterop
                 req.ClientCertificates.Add(cert);
                 req.Timeout = 120000;
 
-                byte[] body2 = Encoding.UTF8.GetBytes(body);
-                req.ContentLength = body2.Length;
+                byte[] bodyBytes = Encoding.UTF8.GetBytes(body);
+                req.ContentLength = bodyBytes.Length;
                 using (Stream s = req.GetRequestStream())
                 {
-                    s.Write(body2, 0, body2.Length);
+                    s.Write(bodyBytes, 0, bodyBytes.Length);
                 }
 
                 string resposta;
@@ -222,11 +222,9 @@ namespace NFSeInterop
         {
             try
             {
-                string xmlEntrada = xmlEnviarDPS;
-                GravarXml(xmlEntrada, "01_DPS_Recebido");
+                GravarXml(xmlEnviarDPS, "01_DPS_Recebido");
 
-                string unsigned = xmlEntrada;
-                string signed = AssinarXml(unsigned, thumbprint);
+                string signed = AssinarXml(xmlEnviarDPS, thumbprint);
                 GravarXml(signed, "02_DPS_Assinado");
 
                 string gzipB64Enviar = CompactarParaBase64(signed);
@@ -249,9 +247,9 @@ namespace NFSeInterop
                 req.ClientCertificates.Add(cert);
                 req.Timeout = 120000;
 
-                byte[] bodyBytes1 = Encoding.UTF8.GetBytes(body);
-                req.ContentLength = bodyBytes1.Length;
-                using (var s = req.GetRequestStream()) s.Write(bodyBytes1, 0, bodyBytes1.Length);
+                byte[] bodyBytes = Encoding.UTF8.GetBytes(body);
+                req.ContentLength = bodyBytes.Length;
+                using (var s = req.GetRequestStream()) s.Write(bodyBytes, 0, bodyBytes.Length);
 
                 string retorno;
                 int statusHttp = 0;
@@ -338,13 +336,11 @@ namespace NFSeInterop
             catch (Exception ex)
             {
                 String bodyErro = "";
-                string sMensagem = "";
 
                 try { if (ex.Message != null) { bodyErro = ex.Message; } } catch { }
                 string VersaoAplicativo = valueJson(bodyErro, "versaoAplicativo");
                 string dataHoraProcessamento = valueJson(bodyErro, "dataHoraProcessamento");
                 string Codigo = valueJson(bodyErro, "Codigo");
-                string Mensagem = valueJson(sMensagem, "Mensagem");
                 string Descricao = valueJson(bodyErro, "Descricao");
                 string Complemento = valueJson(bodyErro, "Complemento");
 
